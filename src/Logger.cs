@@ -179,6 +179,7 @@ namespace GartaLin
                             if(commonLogProperties != null)
                                 foreach (var pr in commonLogProperties)
                                     consoleTemplate += $", {pr.Key}: {{{pr.Key}}}";
+                            consoleTemplate += "{NewLine}";
 
                             _logConfiguration.WriteTo.Logger(lc => lc
                                     .Filter.ByExcluding(e => e.Properties.ContainsKey("Performance") || e.Properties.ContainsKey("Email"))
@@ -444,13 +445,13 @@ namespace GartaLin
             template.Append(@"""spanid"": ""{SpanId}"",");
             template.Append(@"""CallerMemberName"": ""{CallerMemberName}"",");
             template.Append(@"""CallerFilePath"": ""{CallerFilePath}"",");
-            template.Append(@"""CallerLineNumber"": ""{CallerLineNumber}"",");
+            template.Append(@"""CallerLineNumber"": ""{CallerLineNumber}""");
             
             if (commonLogProperties != null)
                 foreach (var prop in commonLogProperties)
-                    template.Append(@""""+prop.Key+@""": """+"{"+prop.Key+@"}"",");
+                    template.Append(@","""+prop.Key+@""": """+"{"+prop.Key+@"}""");
             
-            template.Append(@"}}");
+            template.Append(@"}}{NewLine}");
 
             return template.ToString();
         }
@@ -700,7 +701,7 @@ namespace GartaLin
             
             AddIfNotNull(ref messageTemplate, ref args, "UserID", data.UserID);
 
-            if (data.HttpMethod != HttpMethod.Unknown)
+            if (data.HttpMethod != HttpMethod.UNDEFINED)
             {
                 messageTemplate += "{HttpMethod}";
                 args.Add(data.HttpMethod.ToString());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Runtime.Loader;
 using System.Threading;
 
@@ -88,6 +89,9 @@ namespace Costura
         }
 
         static int isAttached;
+
+        [ModuleInitializer]
+        internal static void Initialize() => Attach(true);
 
         public static void Attach(bool subscribe)
         {
