@@ -525,6 +525,7 @@ namespace GartaLin
             {
                 disposers.Add(LogContext.PushProperty(extProp.Key, extProp.Value));
             }
+            disposers.Reverse();
 
             var message = logDataExtendet.Message;
             if (string.IsNullOrEmpty(logDataExtendet.Message) && (logDataExtendet.Level == LogLevel.Error || logDataExtendet.Level == LogLevel.Fatal))
