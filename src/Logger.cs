@@ -530,7 +530,7 @@ namespace GartaLin
             var message = logDataExtendet.Message;
             if (string.IsNullOrEmpty(logDataExtendet.Message) && (logDataExtendet.Level == LogLevel.Error || logDataExtendet.Level == LogLevel.Fatal))
                 message =  "An error occurred.";
-            if (string.IsNullOrEmpty(logDataExtendet.Message))
+            if (string.IsNullOrEmpty(message))
                 message = " ";
             
             using (!string.IsNullOrEmpty(callerMemberName) ? LogContext.PushProperty("CallerMemberName", callerMemberName) : null)
