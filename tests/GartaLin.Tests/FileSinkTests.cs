@@ -9,9 +9,7 @@ namespace GartaLin.Tests
     {
         private static Logger Logger(params Sink[] sinks)
         {
-            var config = new SinksConfiguration();
-            config.Sinks.AddRange(sinks);
-            return new Logger("FileApp", "1.0", config, "", null);
+            return new Logger("FileApp", "1.0", TestHelpers.Configuration(sinks), "", null);
         }
 
         private static string ReadSingle(string directory, string pattern)

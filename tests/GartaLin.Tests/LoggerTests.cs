@@ -11,13 +11,6 @@ namespace GartaLin.Tests
 {
     public class LoggerTests
     {
-        private static SinksConfiguration Configuration(params Sink[] sinks)
-        {
-            var config = new SinksConfiguration();
-            config.Sinks.AddRange(sinks);
-            return config;
-        }
-
         private static string[] Lines(string output) => output.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
 
         [Fact]
@@ -31,7 +24,7 @@ namespace GartaLin.Tests
             {
                 foreach (var logger in new Func<Logger>[]
                          {
-                             () => new Logger("CodeApp", "1.0", Configuration(new JSONLineSink { MinimumLogLevel = LogLevel.Information }), "", null),
+                             () => new Logger("CodeApp", "1.0", TestHelpers.Configuration(new JSONLineSink { MinimumLogLevel = LogLevel.Information }), "", null),
                              () => new Logger(new Dictionary<string, string> { ["AppName"] = "StringApp", ["Version"] = "1.0" }, json),
                              () => new Logger("FileApp", "1.0", path)
                          }.Select(create => create()))
@@ -59,7 +52,7 @@ namespace GartaLin.Tests
             var output = TestHelpers.CaptureConsole(() =>
             {
                 var logger = new Logger(new Dictionary<string, string> { ["AppName"] = "ConsoleApp", ["Tenant"] = "acme" },
-                    Configuration(new ConsoleSink { MinimumLogLevel = LogLevel.Information }));
+                    TestHelpers.Configuration(new ConsoleSink { MinimumLogLevel = LogLevel.Information }));
                 logger.Debug("below the minimum");
                 logger.Log(new LogData { Level = LogLevel.Information, Message = "Order placed", Operation = "Orders", EventData = "id=42" });
                 logger.HttpRequest(new RequestData { Request = "request", Method = "Get" });
@@ -76,7 +69,7 @@ namespace GartaLin.Tests
         {
             var output = TestHelpers.CaptureConsole(() =>
             {
-                var logger = new Logger("JsonApp", "3.1", Configuration(new JSONLineSink()), "host-1", null);
+                var logger = new Logger("JsonApp", "3.1", TestHelpers.Configuration(new JSONLineSink()), "host-1", null);
                 logger.Log(new LogDataExtended
                 {
                     Level = LogLevel.Warning, Message = "signed in",
@@ -101,7 +94,7 @@ namespace GartaLin.Tests
         {
             var output = TestHelpers.CaptureConsole(() =>
             {
-                var logger = new Logger("CallsApp", "1.0", Configuration(new ConsoleSink(), new JSONLineSink()), "", null);
+                var logger = new Logger("CallsApp", "1.0", TestHelpers.Configuration(new ConsoleSink(), new JSONLineSink()), "", null);
                 logger.Verbose("v");
                 logger.Debug("d");
                 logger.Information("i", new { Id = 1 });
@@ -149,7 +142,7 @@ namespace GartaLin.Tests
             foreach (var sink in new Sink[] { new MSSqlSink(), new OpenTelemetrySink { EndPoint = "not a uri" } })
             {
                 var errors = new List<string>();
-                var logger = new Logger("App", "1.0", Configuration(sink), "", errors.Add);
+                var logger = new Logger("App", "1.0", TestHelpers.Configuration(sink), "", errors.Add);
                 Assert.NotEmpty(logger.LastError);
                 Assert.Equal(logger.LastError, Assert.Single(errors));
                 logger.Dispose();
@@ -161,7 +154,7 @@ namespace GartaLin.Tests
         {
             var errors = new ConcurrentQueue<string>();
             var unreachable = new OpenTelemetrySink { EndPoint = $"http://127.0.0.1:{TestHelpers.FreePort()}/v1/logs", Protocol = OtlpProtocol.HttpProtobuf };
-            var logger = new Logger("App", "1.0", Configuration(unreachable), "", errors.Enqueue);
+            var logger = new Logger("App", "1.0", TestHelpers.Configuration(unreachable), "", errors.Enqueue);
             logger.Information("lost");
             logger.Dispose();
 

@@ -13,9 +13,7 @@ namespace GartaLin.Tests
     {
         private static Logger Logger(string appName, string host, Sink sink)
         {
-            var config = new SinksConfiguration();
-            config.Sinks.Add(sink);
-            return new Logger(appName, "2.0", config, host, null);
+            return new Logger(appName, "2.0", TestHelpers.Configuration(sink), host, null);
         }
 
         [Fact]

@@ -19,6 +19,13 @@ namespace GartaLin.Tests
             return path;
         }
 
+        public static SinksConfiguration Configuration(params Sink[] sinks)
+        {
+            var config = new SinksConfiguration();
+            config.Sinks.AddRange(sinks);
+            return config;
+        }
+
         public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
