@@ -99,9 +99,8 @@ namespace SqlServer
                                     Done(w, 0, 0);
                                     break;
                                 case 0x01:
-                                    var sql = Encoding.Unicode.GetString(payload, BitConverter.ToInt32(payload, 0),
-                                        payload.Length - BitConverter.ToInt32(payload, 0));
-                                    bulkTable = Batch(w, sql);
+                                    var headers = BitConverter.ToInt32(payload, 0);
+                                    bulkTable = Batch(w, Encoding.Unicode.GetString(payload, headers, payload.Length - headers));
                                     break;
                                 case 0x07 when bulkTable != null:
                                     var count = BulkLoad(bulkTable, payload);
@@ -191,8 +190,9 @@ namespace SqlServer
             var columns = _tables[TableOf(objectId.Groups[1].Value)];
             var name = new Column("name", "NVARCHAR", 128, false, true);
 
-            ColMetadata(w, new[] { new Column("", "INT", 4, false, true) });
-            Row(w, new[] { new Column("", "INT", 4, false, true) }, 0);
+            var tranCount = new[] { new Column("", "INT", 4, false, true) };
+            ColMetadata(w, tranCount);
+            Row(w, tranCount, 0);
             Done(w, DoneMore | DoneCount, 1);
 
             ColMetadata(w, columns);
