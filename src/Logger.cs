@@ -191,6 +191,7 @@ namespace GartaLin
                         case SinkType.JSONLine:
                             _logConfiguration.WriteTo.Logger(lc => lc
                                     .Filter.ByExcluding(e => e.Properties.ContainsKey("Performance") || e.Properties.ContainsKey("Email"))
+                                    .Enrich.With(new JSONLineEnricher())
                                     .WriteTo.Console(sink.MinLogLevel, GetJSONLineTemplate_Default())
                                 
                                 ,LogEventLevel.Verbose);
@@ -214,7 +215,7 @@ namespace GartaLin
                                         .Filter.ByExcluding(e => e.Properties.ContainsKey("Performance") || e.Properties.ContainsKey("Email"))
                                         .WriteTo.Map(e =>
                                             {
-                                                var className = Path.GetFileNameWithoutExtension(e.Properties["CallerFilePath"].ToString());
+                                                var className = Path.GetFileNameWithoutExtension(e.Properties.GetValueOrDefault("CallerFilePath")?.ToString());
                                                 return fileSink.SeparateLoggingClassNames.Contains(className)
                                                     ? $"{className}_{e.Level}"
                                                     : e.Level.ToString();
@@ -337,34 +338,34 @@ namespace GartaLin
 
                                 _logConfiguration
                                     .WriteTo.Conditional(conf => conf
-                                        .Level == LogEventLevel.Verbose, conf => { conf.Email(
+                                        .Level == LogEventLevel.Verbose && !conf.Properties.ContainsKey("Email"), conf => { conf.Email(
                                             emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel
                                         ); })
                                     .WriteTo.Conditional(conf => conf
-                                        .Level == LogEventLevel.Debug,
+                                        .Level == LogEventLevel.Debug && !conf.Properties.ContainsKey("Email"),
                                         (conf) => { conf.Email(emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel); })
                                     .WriteTo.Conditional(conf =>
                                             conf.Level == LogEventLevel.Information &&
-                                            !conf.Properties.ContainsKey("Performance"),
+                                            !conf.Properties.ContainsKey("Performance") && !conf.Properties.ContainsKey("Email"),
                                         (conf) => { conf.Email(emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel); })
                                     .WriteTo.Conditional(conf => conf
-                                        .Level == LogEventLevel.Warning,
+                                        .Level == LogEventLevel.Warning && !conf.Properties.ContainsKey("Email"),
                                         (conf) => { conf.Email(emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel); })
                                     .WriteTo.Conditional(conf => conf
-                                        .Level == LogEventLevel.Error,
+                                        .Level == LogEventLevel.Error && !conf.Properties.ContainsKey("Email"),
                                         (conf) => { conf.Email(emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel); })
                                     .WriteTo.Conditional(conf => conf
-                                        .Level == LogEventLevel.Fatal,
+                                        .Level == LogEventLevel.Fatal && !conf.Properties.ContainsKey("Email"),
                                         (conf) => { conf.Email(emailConnection,
                                             batchOptions,
                                             mailSink.MinLogLevel); })
@@ -433,7 +434,7 @@ namespace GartaLin
             template.Append(@"{{");
             template.Append(@"""timestamp"": ""{Timestamp:yyyy-MM-ddTHH:mm:ss.fff}"",");
             template.Append(@"""level"": ""{Level}"",");
-            template.Append(@"""message"": ""{Message}"",");
+            template.Append(@"""message"": ""{JSONMessage}"",");
             template.Append(@"""appname"": ""{AppName}"",");
             template.Append(@"""version"": ""{Version}"",");
             template.Append(@"""source"": ""{source}"",");

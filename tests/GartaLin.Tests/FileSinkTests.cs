@@ -26,6 +26,7 @@ namespace GartaLin.Tests
                 new FileSink(false) { Directory = dir, FileName = "NoRequests" });
             logger.Information("from another class", null, "Run", "/src/Other.cs", 7);
             logger.Warning("from this class", "data");
+            Serilog.Log.Information("through Serilog");
             logger.HttpRequest(new RequestData
             {
                 Request = "ping", Response = "pong", Method = "Ping", HttpMethod = HttpMethod.POST,
@@ -33,8 +34,9 @@ namespace GartaLin.Tests
             });
             logger.Dispose();
 
-            Assert.Contains("] from another class, Event data: , [Caller: Run | File: /src/Other.cs | Line number: 7]",
-                ReadSingle(dir, "Log_Information_*.log"));
+            var information = ReadSingle(dir, "Log_Information_*.log");
+            Assert.Contains("] from another class, Event data: , [Caller: Run | File: /src/Other.cs | Line number: 7]", information);
+            Assert.Contains("] through Serilog, Event data: ", information);
             Assert.Contains("] from this class, Event data: data, [Caller: " + nameof(FileSinkWritesAFilePerLevelPerNamedClassAndForRequests),
                 ReadSingle(dir, "Log_FileSinkTests_Warning_*.log"));
             Assert.Empty(Directory.GetFiles(dir, "Log_Warning_*"));

@@ -72,8 +72,8 @@ namespace GartaLin.Tests
                 var logger = new Logger("JsonApp", "3.1", TestHelpers.Configuration(new JSONLineSink()), "host-1", null);
                 logger.Log(new LogDataExtended
                 {
-                    Level = LogLevel.Warning, Message = "signed in",
-                    ExtendetProperties = { ["source"] = "web", ["user"] = "alice" }
+                    Level = LogLevel.Warning, Message = "signed in as \"alice\"",
+                    ExtendetProperties = { ["source"] = "C:\\web", ["user"] = "alice" }
                 });
                 logger.Information("next event");
                 logger.Dispose();
@@ -82,7 +82,7 @@ namespace GartaLin.Tests
             var events = Lines(output).Select(JObject.Parse).ToList();
             Assert.Equal(2, events.Count);
             var first = events[0];
-            Assert.Equal(new[] { "Warning", "signed in", "JsonApp", "3.1", "host-1", "web", "alice" },
+            Assert.Equal(new[] { "Warning", "signed in as \"alice\"", "JsonApp", "3.1", "host-1", "C:\\web", "alice" },
                 new[] { "level", "message", "appname", "version", "host", "source", "user" }.Select(k => (string)first[k]));
             Assert.Equal(nameof(JsonLineSinkWritesEachEventAsAJsonObjectOnItsOwnLine), (string)first["CallerMemberName"]);
             Assert.EndsWith("LoggerTests.cs", (string)first["CallerFilePath"]);

@@ -99,7 +99,7 @@ namespace GartaLin.Tests
             });
             var bodies = mails.Select(mail => mail.MessageParts[0].BodyData).ToList();
             Assert.Contains(bodies, body => body.Contains("disk failing") && body.Contains("sda1"));
-            Assert.Contains(bodies, body => body.Contains(" Monitor] ") && body.Contains("please check") && body.Contains("free=1%"));
+            Assert.Single(bodies, body => body.Contains(" Monitor] ") && body.Contains("please check") && body.Contains("free=1%"));
             Assert.DoesNotContain(bodies, body => body.Contains("below the minimum"));
         }
 
