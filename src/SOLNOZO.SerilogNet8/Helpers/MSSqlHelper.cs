@@ -145,7 +145,7 @@ public class MSSqlHelper
     /// <returns></returns>
     public ColumnOptions GetPerformanceLogColumnsOptions()
     {
-            var cOpts2 = new ColumnOptions
+        var cOpts = new ColumnOptions
         {
             AdditionalColumns = new Collection<SqlColumn>
             {
@@ -257,20 +257,20 @@ public class MSSqlHelper
         };
 
         //Eliminar columnas estandar que no vamos a utilizar
-        cOpts2.Store.Remove(StandardColumn.TimeStamp);
-        cOpts2.Store.Remove(StandardColumn.Properties);
-        cOpts2.Store.Remove(StandardColumn.MessageTemplate);
-        cOpts2.Store.Remove(StandardColumn.Exception);
-        cOpts2.Store.Remove(StandardColumn.Level);
-        cOpts2.Store.Remove(StandardColumn.LogEvent);
-        cOpts2.Store.Remove(StandardColumn.Message);
-        cOpts2.Store.Remove(StandardColumn.MessageTemplate);
+        cOpts.Store.Remove(StandardColumn.TimeStamp);
+        cOpts.Store.Remove(StandardColumn.Properties);
+        cOpts.Store.Remove(StandardColumn.MessageTemplate);
+        cOpts.Store.Remove(StandardColumn.Exception);
+        cOpts.Store.Remove(StandardColumn.Level);
+        cOpts.Store.Remove(StandardColumn.LogEvent);
+        cOpts.Store.Remove(StandardColumn.Message);
+        cOpts.Store.Remove(StandardColumn.MessageTemplate);
 
         //Agregar la columna ID
-        cOpts2.Id.ColumnName = "ID";
-        cOpts2.PrimaryKey = cOpts2.Id;
-        cOpts2.Id.DataType = SqlDbType.BigInt;
+        cOpts.Id.ColumnName = "ID";
+        cOpts.PrimaryKey = cOpts.Id;
+        cOpts.Id.DataType = SqlDbType.BigInt;
 
-        return cOpts2;
+        return cOpts;
     }
 }
